@@ -99,8 +99,7 @@ namespace Belridex.Tests
                 Form.Load += (o, e) => loaded.Set();
                 var web = Form.Controls.OfType<WebView2>().First();
                 Application.Run(Form);
-                // The process would end here; in this one the form's timers would go on ticking and
-                // its page's late events would start them again.
+                // The process would end here; in this one the timers and late page events would go on.
                 foreach (var f in typeof(OrdersForm).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer)))
                     ((IDisposable)f.GetValue(Form)).Dispose();
                 var core = web.CoreWebView2;

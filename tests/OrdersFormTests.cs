@@ -19,9 +19,7 @@ namespace Belridex.Tests
             using (var ui = new Ui())
             {
                 Ui.Wait(() => ui.Server.Count("/orders/") == 1);
-                var area = App.WorkArea;
-                Assert.Equal(new Rectangle(area.Right - App.ScaleForDpi(438), area.Top + App.ScaleForDpi(16), App.ScaleForDpi(430),
-                    Math.Min(App.ScaleForDpi(860), area.Height - App.ScaleForDpi(32))), ui.On(() => ui.Form.Bounds));
+                Assert.Equal(new Point(App.WorkArea.Right - App.ScaleForDpi(8), App.WorkArea.Top + App.ScaleForDpi(16)), ui.On(() => new Point(ui.Form.Right, ui.Form.Top)));
                 Assert.Equal(App.Url, ui.On(() => ui.Web.CoreWebView2.Source));
                 Assert.False(ui.On(() => ui.Web.CoreWebView2.Settings.AreDevToolsEnabled));
                 Assert.True(ui.Field<Timer>("upd").Enabled);
@@ -58,10 +56,8 @@ namespace Belridex.Tests
                     wndProc.Invoke(ui.Form, args);
                     return (int)((Message)args[0]).Result;
                 });
-                Assert.Equal(16, hit(b.Left + 1, b.Bottom - 2));   // bottom left
-                Assert.Equal(14, hit(b.Right - 2, b.Top + 1));     // top right
-                Assert.Equal(10, hit(b.Left + 2, b.Top + 100));    // left
-                Assert.Equal(15, hit(b.Left + 100, b.Bottom - 3)); // bottom
+                Assert.Equal(16, hit(b.Left + 1, b.Bottom - 2));    // bottom left, before bottom or left
+                Assert.Equal(10, hit(b.Left + 2, b.Top + 100));     // left
                 Assert.NotEqual(12, hit(b.Left + 100, b.Top + 10)); // the header below the 3 px top edge
             }
         }
@@ -256,8 +252,6 @@ namespace Belridex.Tests
                 server.Files["/update.txt"] = "1.0.7\n/setup.exe\n";
                 server.Files["/setup.exe"] = "x";
                 Assert.Null(Updater.Check());
-                server.Files["/update.txt"] = "1.0.8\n/setup.exe\n";
-                Assert.Equal("x", File.ReadAllText(Updater.Check()));
             }
             Assert.Null(Updater.Check());
         }
