@@ -14,7 +14,8 @@ namespace Belridex
 
         public PrintHost(CoreWebView2Environment env) { this.env = env; }
 
-        // Returns "" when the receipt was printed, else a short error text.
+        // Returns "" when the receipt was printed, else a short error text. PrintAsync shows no dialog;
+        // OrdersForm only asks for silent printing.
         public async Task<string> Print(string html, bool silent, string printerName)
         {
             if (view == null) view = await env.CreateCoreWebView2ControllerAsync(parent.Handle);
