@@ -190,6 +190,7 @@ namespace Belridex
             menu.Items.Add("إعادة تحميل", null, (o, e) => { if (web.CoreWebView2 != null) web.CoreWebView2.Reload(); });
             menu.Items.Add("الإصدار 1.0.7").Enabled = false;
             menu.Items.Add("خروج", null, (o, e) => Quit());
+            if (tray.ContextMenuStrip != null) tray.ContextMenuStrip.Dispose();
             tray.ContextMenuStrip = menu;
         }
 
