@@ -61,7 +61,7 @@ namespace Belridex
             StartPosition = FormStartPosition.Manual;
             MinimumSize = new Size(App.ScaleForDpi(340), App.ScaleForDpi(360));
             BackColor = App.TealDark;          // إطار متساوي الثخانة حول المحتوى
-            Padding = new Padding(App.ScaleForDpi(5), 0, App.ScaleForDpi(5), App.ScaleForDpi(5));
+            Padding = new Padding(App.ScaleForDpi(Border), 0, App.ScaleForDpi(Border), App.ScaleForDpi(Border));
             var area = App.WorkArea;
             // Saved bounds are used, falling back to 430 px wide, 8 px from the right edge, 16 px
             // from the top, and at most 860 px high.
@@ -346,7 +346,7 @@ namespace Belridex
             var wa = Screen.FromControl(this).WorkingArea;
             // Worked example: cssH 600 at 144 DPI gives sc 1.5, so 900 px, plus the header height,
             // the scaled 5 px bottom padding and 2 px.
-            int want = (int)Math.Round(cssH * sc) + head.Height + App.ScaleForDpi(5) + 2;
+            int want = (int)Math.Round(cssH * sc) + head.Height + App.ScaleForDpi(Border) + 2;
             // The height is clamped to at least 240 scaled px and at most 8 scaled px above the
             // working area's bottom, measured from the current top.
             int h = Math.Max(App.ScaleForDpi(240), Math.Min(want, wa.Bottom - Top - App.ScaleForDpi(8)));
