@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -162,9 +161,8 @@ namespace Belridex
                 pr.DropDownItems.Add(def);
                 foreach (string p in System.Drawing.Printing.PrinterSettings.InstalledPrinters)
                 {
-                    string n = p;
-                    var pi = new ToolStripMenuItem(n) { Checked = cur == n };
-                    pi.Click += (oo, ee) => App.Set("printer", n);
+                    var pi = new ToolStripMenuItem(p) { Checked = cur == p };
+                    pi.Click += (oo, ee) => App.Set("printer", p);
                     pr.DropDownItems.Add(pi);
                 }
             };
@@ -198,7 +196,7 @@ namespace Belridex
         {
             try
             {
-                Microsoft.Web.WebView2.Core.CoreWebView2Environment.SetLoaderDllFolderPath(App.Home);
+                CoreWebView2Environment.SetLoaderDllFolderPath(App.Home);
                 // These flags keep timers and rendering running while the window is covered or
                 // parked off screen.
                 var opts = new CoreWebView2EnvironmentOptions(
@@ -209,7 +207,7 @@ namespace Belridex
                 env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(App.Home, "WebView2"), opts);
                 await web.EnsureCoreWebView2Async(env);
             }
-            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+            catch (WebView2RuntimeNotFoundException)
             {
                 if (MessageBox.Show("هذا الجهاز يحتاج «Microsoft Edge WebView2» (مجاني من مايكروسوفت). نفتح صفحة التنزيل الآن؟",
                     "سنابل التاجر", MessageBoxButtons.YesNo) == DialogResult.Yes)
