@@ -31,8 +31,8 @@ namespace Belridex
 })();";
 
         readonly WebView2 web = new WebView2();
-        readonly Panel head = new Panel();
-        readonly Label title = new Label();
+        readonly Panel head;
+        readonly Label title;
         readonly NotifyIcon tray = new NotifyIcon();
         readonly SideTab tab = new SideTab();
         readonly Timer retry = new Timer();
