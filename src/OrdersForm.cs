@@ -274,12 +274,12 @@ namespace Belridex
                     var names = new List<string>();
                     try { foreach (string p in System.Drawing.Printing.PrinterSettings.InstalledPrinters) names.Add(p); }
                     catch { }
-                    var a = new Dictionary<string, object>
+                    var reply = new Dictionary<string, object>
                     {
                         { "t", "printers" }, { "id", m.ContainsKey("id") ? m["id"] : 0 }, { "list", names },
                         { "cur", App.Get("printer", "") }, { "silent", App.Get("silent", "1") == "1" }
                     };
-                    try { web.CoreWebView2.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(a)); } catch { }
+                    try { web.CoreWebView2.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(reply)); } catch { }
                     break;
                 }
                 case "setPrinter":
@@ -297,8 +297,8 @@ namespace Belridex
             // reply comes after the page's 45 s timeout, the page ignores it.
             try { err = await printer.Print(html, true, App.Get("printer", "")); }
             catch (Exception ex) { err = ex.Message; }
-            var a = new Dictionary<string, object> { { "t", "printed" }, { "id", id }, { "ok", err == "" }, { "err", err } };
-            try { web.CoreWebView2.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(a)); } catch { }
+            var reply = new Dictionary<string, object> { { "t", "printed" }, { "id", id }, { "ok", err == "" }, { "err", err } };
+            try { web.CoreWebView2.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(reply)); } catch { }
         }
 
         // ===== التحديث التلقائي =====
