@@ -39,7 +39,7 @@ namespace Belridex
         readonly Timer upd = new Timer();
         readonly Timer applyLater = new Timer();
         CoreWebView2Environment env;
-        PrintHost printer;
+        PrintHost printHost;
         int pending;
         bool quitting, collapsed;
         string readyUpdate;
@@ -247,7 +247,7 @@ namespace Belridex
             core.ProcessFailed += (o, e) => retry.Start();
             core.Navigate(App.Url);
             // Printing uses the same environment as the web view.
-            printer = new PrintHost(env);
+            printHost = new PrintHost(env);
             if (collapsed && !App.StartHidden) Collapse();
         }
 
@@ -295,7 +295,7 @@ namespace Belridex
             string err;
             // An empty string means success, and an exception's message becomes the error. If the
             // reply comes after the page's 45 s timeout, the page ignores it.
-            try { err = await printer.Print(html, true, App.Get("printer", "")); }
+            try { err = await printHost.Print(html, true, App.Get("printer", "")); }
             catch (Exception ex) { err = ex.Message; }
             var reply = new Dictionary<string, object> { { "t", "printed" }, { "id", id }, { "ok", err == "" }, { "err", err } };
             try { web.CoreWebView2.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(reply)); } catch { }
